@@ -1,3 +1,7 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -14,6 +18,53 @@ namespace Tests
             Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"你好，世界\",\"playTimes\":2}"));
             byte[] played = Sound.Played(device);
             Assert.Equal(2, Sound.Starts(played, Sound.First(played)).Count);
+        }
+
+        [Fact]
+        public void VoiceMainAnswersAtOnceAndSpeaksAfterwards()
+        {
+            string device = Sound.NewDevice();
+            Assert.Equal(Success, plugin.VoiceMain("{\"text\":\"你好\",\"playTimes\":2}"));
+            Assert.Null(Sound.First(Sound.Played(device)));
+            // waits, with a bound, for both plays and for the device to stay still, so no test after this one overlaps it
+            var clock = Stopwatch.StartNew();
+            int lastLength = -1;
+            byte[] played = Sound.Played(device);
+            while (clock.Elapsed < TimeSpan.FromSeconds(30) && (Sound.Starts(played, Sound.First(played)).Count < 2 || played.Length != lastLength))
+            {
+                lastLength = played.Length;
+                Thread.Sleep(200);
+                played = Sound.Played(device);
+            }
+            Assert.Equal(2, Sound.Starts(played, Sound.First(played)).Count);
+        }
+
+        [Fact]
+        public void TextToVoicePlaysNothingForAnEmptyTextOrNoPlayTimes()
+        {
+            string device = Sound.NewDevice();
+            Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"\",\"playTimes\":2}"));
+            Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"你好\"}"));
+            Assert.Empty(Sound.Played(device));
+        }
+
+        [Fact]
+        public void TheWaveHeaderDescribes16000Hz16BitMonoOfTheDataLength()
+        {
+            byte[] header = plugin.StructToBytes(plugin.getWave_Header(1000));
+            Assert.Equal(44, header.Length);
+            Assert.Equal("RIFF", Encoding.ASCII.GetString(header, 0, 4));
+            Assert.Equal(1036, BitConverter.ToInt32(header, 4));
+            Assert.Equal("WAVEfmt ", Encoding.ASCII.GetString(header, 8, 8));
+            Assert.Equal(16, BitConverter.ToInt32(header, 16));
+            Assert.Equal(1, BitConverter.ToInt16(header, 20));
+            Assert.Equal(1, BitConverter.ToInt16(header, 22));
+            Assert.Equal(16000, BitConverter.ToInt32(header, 24));
+            Assert.Equal(32000, BitConverter.ToInt32(header, 28));
+            Assert.Equal(2, BitConverter.ToInt16(header, 32));
+            Assert.Equal(16, BitConverter.ToInt16(header, 34));
+            Assert.Equal("data", Encoding.ASCII.GetString(header, 36, 4));
+            Assert.Equal(1000, BitConverter.ToInt32(header, 40));
         }
     }
 }
