@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -16,8 +18,7 @@ namespace Tests
         {
             string device = Sound.NewDevice();
             Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"你好，世界\",\"playTimes\":2}"));
-            byte[] played = Sound.Played(device);
-            Assert.Equal(2, Sound.Starts(played, Sound.First(played)).Count);
+            Assert.Equal(new[] { 2 }, Sound.Plays(device));
         }
 
         [Fact]
@@ -25,18 +26,16 @@ namespace Tests
         {
             string device = Sound.NewDevice();
             Assert.Equal(Success, plugin.VoiceMain("{\"text\":\"你好\",\"playTimes\":2}"));
-            Assert.Null(Sound.First(Sound.Played(device)));
-            // waits, with a bound, for both plays and for the device to stay still, so no test after this one overlaps it
+            Assert.Equal(0, Sound.Plays(device).Sum());
+            // waits, with a bound, for both plays and for the device to stay still, so that no test after this one overlaps it
             var clock = Stopwatch.StartNew();
-            int lastLength = -1;
-            byte[] played = Sound.Played(device);
-            while (clock.Elapsed < TimeSpan.FromSeconds(30) && (Sound.Starts(played, Sound.First(played)).Count < 2 || played.Length != lastLength))
+            long length = -1;
+            while (clock.Elapsed < TimeSpan.FromSeconds(30) && !(Sound.Plays(device).SequenceEqual(new[] { 2 }) && length == new FileInfo(device).Length))
             {
-                lastLength = played.Length;
+                length = File.Exists(device) ? new FileInfo(device).Length : -1;
                 Thread.Sleep(200);
-                played = Sound.Played(device);
             }
-            Assert.Equal(2, Sound.Starts(played, Sound.First(played)).Count);
+            Assert.Equal(new[] { 2 }, Sound.Plays(device));
         }
 
         [Fact]
@@ -45,7 +44,7 @@ namespace Tests
             string device = Sound.NewDevice();
             Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"\",\"playTimes\":2}"));
             Assert.Equal(Success, plugin.TextToVoice("{\"text\":\"你好\"}"));
-            Assert.Empty(Sound.Played(device));
+            Assert.Empty(Sound.Plays(device));
         }
 
         [Fact]

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
-    // What reaches the sound device, as the stand-in in stubs/alsa writes it into the file SOUND_OUT names.
+    // What reaches the sound device, as the stand-in in stubs/alsa writes it: into the file SOUND_OUT names,
+    // then FILE.0001, FILE.0002, ... for each further opening of the device.
     static class Sound
     {
         const int ProbeBytes = 2000;
@@ -22,27 +22,26 @@ namespace Tests
             return file;
         }
 
-        public static byte[] Played(string file) => File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
-
-        // The first bytes of the first sound played past the silence; null when nothing but silence was played.
-        public static byte[] First(byte[] played)
+        // For each opening of the device, in order: how often the first sound it received past the silence was played.
+        public static List<int> Plays(string file)
         {
-            int at = Array.FindIndex(played, b => b != 0);
-            return at < 0 || at + ProbeBytes > played.Length ? null : played.Skip(at).Take(ProbeBytes).ToArray();
-        }
-
-        // Where that sound starts in what was played: one offset a play.
-        public static List<int> Starts(byte[] played, byte[] sound)
-        {
-            var starts = new List<int>();
-            for (int i = 0; sound != null && i + sound.Length <= played.Length; i++)
+            var plays = new List<int>();
+            for (string name = file; File.Exists(name); name = $"{file}.{plays.Count:0000}")
             {
-                if (played[i] == sound[0] && played.Skip(i).Take(sound.Length).SequenceEqual(sound))
+                byte[] played = File.ReadAllBytes(name);
+                int first = Array.FindIndex(played, b => b != 0), count = 0;
+                for (int at = 0; first >= 0 && at + ProbeBytes <= played.Length; at++)
                 {
-                    starts.Add(i);
+                    int i = 0;
+                    while (i < ProbeBytes && played[at + i] == played[first + i])
+                    {
+                        i++;
+                    }
+                    count += i == ProbeBytes ? 1 : 0;
                 }
+                plays.Add(first >= 0 && first + ProbeBytes <= played.Length ? count : 0);
             }
-            return starts;
+            return plays;
         }
     }
 }
