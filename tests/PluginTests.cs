@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -25,8 +26,27 @@ namespace Tests
         public void VoiceMainAnswersAtOnceAndSpeaksAfterwards()
         {
             string device = Sound.NewDevice();
-            Assert.Equal(Success, plugin.VoiceMain("{\"text\":\"你好\",\"playTimes\":2}"));
-            Assert.Equal(0, Sound.Plays(device).Sum());
+            // holds the speech at its first step, the reading of the message, on any thread but this one, until the answer is in
+            int caller = Thread.CurrentThread.ManagedThreadId;
+            var answered = new ManualResetEvent(false);
+            JsonConvert.DefaultSettings = () =>
+            {
+                if (Thread.CurrentThread.ManagedThreadId != caller)
+                {
+                    answered.WaitOne(30000);
+                }
+                return new JsonSerializerSettings();
+            };
+            try
+            {
+                Assert.Equal(Success, plugin.VoiceMain("{\"text\":\"你好\",\"playTimes\":2}"));
+                Assert.Equal(0, Sound.Plays(device).Sum());
+            }
+            finally
+            {
+                JsonConvert.DefaultSettings = null;
+                answered.Set();
+            }
             // waits, with a bound, for both plays and for the device to stay still, so that no test after this one overlaps it
             var clock = Stopwatch.StartNew();
             long length = -1;
