@@ -9,6 +9,16 @@ namespace SpeechSynthesisServer
 {
     internal class VoiceCall
     {
+        /// <summary>
+        /// 程序入口：SpeechSynthesis.exe 播放次数 文本...
+        /// </summary>
+        static void Main(string[] args)
+        {
+            var done = new System.Threading.ManualResetEvent(false);
+            Call(args.Skip(1).ToArray(), int.Parse(args[0]), () => done.Set());
+            done.WaitOne();
+        }
+
         public static IAsyncResult Call(string[] text, int playtimes, Action callback)
         {
             Action callAction = new Action(() =>
