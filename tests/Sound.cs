@@ -30,7 +30,8 @@ namespace Tests
             {
                 byte[] played = File.ReadAllBytes(name);
                 int first = Array.FindIndex(played, b => b != 0), count = 0;
-                for (int at = 0; first >= 0 && at + ProbeBytes <= played.Length; at++)
+                bool probed = first >= 0 && first + ProbeBytes <= played.Length;
+                for (int at = 0; probed && at + ProbeBytes <= played.Length; at++)
                 {
                     int i = 0;
                     while (i < ProbeBytes && played[at + i] == played[first + i])
@@ -39,7 +40,7 @@ namespace Tests
                     }
                     count += i == ProbeBytes ? 1 : 0;
                 }
-                plays.Add(first >= 0 && first + ProbeBytes <= played.Length ? count : 0);
+                plays.Add(count);
             }
             return plays;
         }
