@@ -87,7 +87,7 @@ const char *QTTSSessionBegin(const char *params, int *errorCode)
         s->pcm = NULL;
         s->samples = s->given = 0;
     }
-    *errorCode = s ? 0 : ERR_NOT_LOGGED_IN;
+    *errorCode = !logged_in ? ERR_NOT_LOGGED_IN : s ? 0 : ERR_NO_SESSION;
     pthread_mutex_unlock(&lock);
     return s ? s->id : NULL;
 }
@@ -98,9 +98,7 @@ int QTTSTextPut(const char *sessionID, const char *textString, unsigned int text
     pthread_mutex_lock(&lock);
     Session *s = find(sessionID);
     int ret = s ? 0 : ERR_NO_SESSION;
-    if (s && !logged_in)
-        ret = ERR_NOT_LOGGED_IN;
-    if (ret == 0) {
+    if (s) {
         char *text = strndup(textString, textLen);
         heard_count = 0;
         if (espeak_Synth(text, textLen + 1, 0, POS_CHARACTER, 0, espeakCHARS_UTF8, NULL, NULL) != EE_OK
