@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -47,15 +46,23 @@ namespace Tests
                 JsonConvert.DefaultSettings = null;
                 answered.Set();
             }
-            // waits, with a bound, for both plays and for the device to stay still, so that no test after this one overlaps it
-            var clock = Stopwatch.StartNew();
-            long length = -1;
-            while (clock.Elapsed < TimeSpan.FromSeconds(30) && !(Sound.Plays(device).SequenceEqual(new[] { 2 }) && length == new FileInfo(device).Length))
-            {
-                length = File.Exists(device) ? new FileInfo(device).Length : -1;
-                Thread.Sleep(200);
-            }
+            Sound.AwaitStill(device, () => Sound.Plays(device).SequenceEqual(new[] { 2 }));
             Assert.Equal(new[] { 2 }, Sound.Plays(device));
+        }
+
+        [Fact]
+        public void VoiceMainCallsCloseTogetherEachSpeakTheWholeText()
+        {
+            string device = Sound.NewDevice();
+            for (int i = 0; i < 8; i++)
+            {
+                Assert.Equal(Success, plugin.VoiceMain("{\"text\":\"你好，世界\",\"playTimes\":1}"));
+            }
+            // one opening of the device a call, each as long as the others: no call's sign-out cut another's speech short
+            Func<long[]> lengths = () => Sound.Openings(device).Select(name => new FileInfo(name).Length).ToArray();
+            Sound.AwaitStill(device, () => lengths().Length == 8 && lengths().Distinct().Count() == 1);
+            Assert.Equal(Enumerable.Repeat(1, 8), Sound.Plays(device));
+            Assert.Equal(Enumerable.Repeat(lengths()[0], 8), lengths());
         }
 
         [Fact]

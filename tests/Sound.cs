@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,11 +25,34 @@ namespace Tests
             return file;
         }
 
+        // The files of the device's openings, in order.
+        public static List<string> Openings(string file)
+        {
+            var names = new List<string>();
+            for (string name = file; File.Exists(name); name = $"{file}.{names.Count:0000}")
+            {
+                names.Add(name);
+            }
+            return names;
+        }
+
+        // Waits, with a bound, until done holds and the device stays still, so that no test after this one overlaps what is played.
+        public static void AwaitStill(string file, Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            long taken = -1;
+            while (clock.Elapsed < TimeSpan.FromSeconds(30) && !(done() && taken == Openings(file).Sum(name => new FileInfo(name).Length)))
+            {
+                taken = Openings(file).Sum(name => new FileInfo(name).Length);
+                Thread.Sleep(200);
+            }
+        }
+
         // For each opening of the device, in order: how often the first sound it received past the silence was played.
         public static List<int> Plays(string file)
         {
             var plays = new List<int>();
-            for (string name = file; File.Exists(name); name = $"{file}.{plays.Count:0000}")
+            foreach (string name in Openings(file))
             {
                 byte[] played = File.ReadAllBytes(name);
                 int first = Array.FindIndex(played, b => b != 0), count = 0;

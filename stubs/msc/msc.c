@@ -64,10 +64,13 @@ int MSPLogin(const char *user, const char *password, const char *configs)
     return ret;
 }
 
+/* the sign-in ends, and every session begun under it with it */
 int MSPLogout(void)
 {
     pthread_mutex_lock(&lock);
     logged_in = 0;
+    for (int i = 0; i < MAX_SESSIONS; i++)
+        sessions[i].used = 0;
     pthread_mutex_unlock(&lock);
     return 0;
 }
@@ -84,6 +87,7 @@ const char *QTTSSessionBegin(const char *params, int *errorCode)
         s->sample_rate = rate && (rate = strchr(rate, '=')) ? atoi(rate + 1) : 16000;
         snprintf(s->id, sizeof s->id, "msc-session-%d", ++next_id);
         s->used = 1;
+        free(s->pcm);
         s->pcm = NULL;
         s->samples = s->given = 0;
     }

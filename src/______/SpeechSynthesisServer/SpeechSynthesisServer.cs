@@ -38,6 +38,11 @@ namespace SpeechSynthesisServer
         public delegate string ToVoice(string message);
 
         /// <summary>
+        /// 语音引擎全进程共用：同一时刻只容一次合成登录
+        /// </summary>
+        private static readonly object engineLock = new object();
+
+        /// <summary>
         /// 文字转语音
         /// </summary>
         /// <param name="text"></param>
@@ -52,6 +57,7 @@ namespace SpeechSynthesisServer
             };
             int ret = 0;
             IntPtr sessionID = new IntPtr();
+            System.Threading.Monitor.Enter(engineLock);
             try
             {
                 ret = TTS.QTTSSessionEnd("", "");
@@ -132,6 +138,7 @@ namespace SpeechSynthesisServer
                     ret = TTS.QTTSSessionEnd(Ptr2Str(sessionID), "");
                 }
                 ret = TTS.MSPLogout();
+                System.Threading.Monitor.Exit(engineLock);
             }
 
             return JsonConvert.SerializeObject(r);
