@@ -45,9 +45,9 @@ namespace SpeechSynthesisServer
         /// <summary>
         /// 文字转语音
         /// </summary>
-        /// <param name="text"></param>
+        /// <param name="message"></param>
         /// <returns></returns>
-        public string TextToVoice(string text)
+        public string TextToVoice(string message)
         {
             var r = new
             {
@@ -63,7 +63,7 @@ namespace SpeechSynthesisServer
                 ret = TTS.QTTSSessionEnd("", "");
                 ret = TTS.MSPLogout();
                 string loginConfigs = "appid =YOUR_APPID , work_dir = . ";
-                JObject obj = (JObject)JsonConvert.DeserializeObject(text);
+                JObject obj = (JObject)JsonConvert.DeserializeObject(message);
                 var str_text = obj.GetValue("text").ToString();
                 var playTimes = int.Parse(obj.GetValue("playTimes").ToString());
                 if (string.IsNullOrEmpty(str_text))
