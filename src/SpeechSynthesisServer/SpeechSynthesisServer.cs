@@ -127,7 +127,7 @@ namespace SpeechSynthesisServer
                     sound.PlaySync();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return JsonConvert.SerializeObject(r);
             }
@@ -221,7 +221,6 @@ namespace SpeechSynthesisServer
                 lb.Add(Marshal.ReadByte(p));
                 p = IntPtr.Add(p, 1);
             }
-            lb.ToArray();
             return Encoding.Default.GetString(lb.ToArray());
         }
 

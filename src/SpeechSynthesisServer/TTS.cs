@@ -1,5 +1,4 @@
 using System;
-using System.Media;
 using System.Runtime.InteropServices;
 
 namespace SpeechSynthesisServer

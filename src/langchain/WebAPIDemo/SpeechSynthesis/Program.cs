@@ -127,7 +127,7 @@ namespace SpeechSynthesisServer
                 return ms;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -197,7 +197,6 @@ namespace SpeechSynthesisServer
                 lb.Add(Marshal.ReadByte(p));
                 p = IntPtr.Add(p, 1);
             }
-            lb.ToArray();
             return Encoding.Default.GetString(lb.ToArray());
         }
     }
