@@ -23,22 +23,22 @@ namespace SpeechSynthesisServer
         {
             Action callAction = new Action(() =>
             {
-                List<MemoryStream> wis = new List<MemoryStream>();
+                List<MemoryStream> waves = new List<MemoryStream>();
                 for (int i = 0; i < text.Length; i++)
                 {
                     var item = GetAudio(text[i]);
                     if (item != null)
                     {
-                        wis.Add(item);
+                        waves.Add(item);
                     }
                 }
-                foreach (var item in wis)
+                foreach (var item in waves)
                 {
-                    SoundPlayer sd = new SoundPlayer(item);
-                    sd.Stop();
+                    SoundPlayer sound = new SoundPlayer(item);
+                    sound.Stop();
                     for (int i = 0; i < playtimes; i++)
                     {
-                        sd.PlaySync();
+                        sound.PlaySync();
                     }
                 }
 
@@ -73,7 +73,7 @@ namespace SpeechSynthesisServer
         private static MemoryStream GetAudio(string text)
         {
             int ret = 0;
-            IntPtr sessionIDs = new IntPtr();
+            IntPtr sessionID = new IntPtr();
             try
             {
                 string loginConfigs = "appid = YOUR_APPID, work_dir = .";
@@ -88,17 +88,17 @@ namespace SpeechSynthesisServer
                 {
                     return null;
                 }
-                sessionIDs = TTS.QTTSSessionBegin("engine_type = local, voice_name = xiaoyan, text_encoding = GB2312, tts_res_path = fo|res\\tts\\xiaoyan.jet;fo|res\\tts\\common.jet, sample_rate = 16000, speed = 50, volume = 50, pitch = 50, rdn = 2", ref ret);
+                sessionID = TTS.QTTSSessionBegin("engine_type = local, voice_name = xiaoyan, text_encoding = GB2312, tts_res_path = fo|res\\tts\\xiaoyan.jet;fo|res\\tts\\common.jet, sample_rate = 16000, speed = 50, volume = 50, pitch = 50, rdn = 2", ref ret);
                 if (ret != 0)
                 {
                     return null;
                 }
 
-                ret = TTS.QTTSTextPut(Ptr2Str(sessionIDs), text, (uint)Encoding.Default.GetByteCount(text), string.Empty);
+                ret = TTS.QTTSTextPut(Ptr2Str(sessionID), text, (uint)Encoding.Default.GetByteCount(text), string.Empty);
 
                 if (ret != 0)
                 {
-                    ret = TTS.QTTSSessionEnd(Ptr2Str(sessionIDs), "");
+                    ret = TTS.QTTSSessionEnd(Ptr2Str(sessionID), "");
                     return null;
                 }
                 System.IO.MemoryStream ms = null;
@@ -106,7 +106,7 @@ namespace SpeechSynthesisServer
                 ms.Write(new byte[44], 0, 44);
                 while (true)
                 {
-                    IntPtr data = TTS.QTTSAudioGet(Ptr2Str(sessionIDs), ref audio_len, ref synth_status, ref ret);
+                    IntPtr data = TTS.QTTSAudioGet(Ptr2Str(sessionID), ref audio_len, ref synth_status, ref ret);
                     if (ret != 0)
                         break;
                     if (data != IntPtr.Zero && audio_len > 0)
@@ -133,9 +133,9 @@ namespace SpeechSynthesisServer
             }
             finally
             {
-                if (sessionIDs != IntPtr.Zero)
+                if (sessionID != IntPtr.Zero)
                 {
-                    ret = TTS.QTTSSessionEnd(Ptr2Str(sessionIDs), "");
+                    ret = TTS.QTTSSessionEnd(Ptr2Str(sessionID), "");
                 }
                 ret = TTS.MSPLogout();
             }
