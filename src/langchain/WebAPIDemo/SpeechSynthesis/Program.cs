@@ -101,8 +101,7 @@ namespace SpeechSynthesisServer
                     ret = TTS.QTTSSessionEnd(Ptr2Str(sessionID), "");
                     return null;
                 }
-                System.IO.MemoryStream ms = null;
-                ms = new System.IO.MemoryStream();
+                MemoryStream ms = new MemoryStream();
                 ms.Write(new byte[44], 0, 44);
                 while (true)
                 {
